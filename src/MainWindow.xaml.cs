@@ -208,6 +208,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(chosen)) { Status("Please choose an install location."); return; }
         _installDir = Path.GetFullPath(chosen);
 
+        var addToStartMenu = StartMenuCheck.IsChecked == true;
         var makeDesktopShortcut = DesktopCheck.IsChecked == true;
         var pinToTaskbar = TaskbarCheck.IsChecked == true;
         var pinned = false;
@@ -230,7 +231,8 @@ public partial class MainWindow : Window
                 KillBrowser();              // free the files first (reinstall / update)
                 CopyFiles();
                 EnsureWebView2Runtime();
-                Shell.CreateStartMenuShortcuts(_installDir, AppName);
+                if (addToStartMenu)
+                    Shell.CreateStartMenuShortcuts(_installDir, AppName);
                 if (makeDesktopShortcut)
                     Shell.CreateShortcut(Path.Combine(Shell.DesktopPath(), AppName + ".lnk"), AppName, _installDir);
                 if (pinToTaskbar)

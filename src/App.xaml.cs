@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Talvera.Installer;
+
+public partial class App : Application
+{
+}

@@ -238,6 +238,7 @@ public partial class MainWindow : Window
                 if (pinToTaskbar)
                     pinned = Shell.PinToTaskbar(Path.Combine(_installDir, "Talvera.exe"));
                 RegisterUninstallEntry();
+                RemoveExtractedAppDir();
             });
 
             ProgressPanel.Visibility = System.Windows.Visibility.Collapsed;
@@ -257,7 +258,11 @@ public partial class MainWindow : Window
             InstallPanel.Visibility = System.Windows.Visibility.Visible;
             InstallBtn.IsEnabled = true;
             CancelInstallBtn.IsEnabled = true;
+            DefaultPathBtn.IsEnabled = true;
             PathBox.IsEnabled = true;
+            StartMenuCheck.IsEnabled = true;
+            DesktopCheck.IsEnabled = true;
+            TaskbarCheck.IsEnabled = true;
             Status("Installation failed: " + ex.Message);
         }
     }
@@ -266,6 +271,7 @@ public partial class MainWindow : Window
     {
         var existing = ExistingInstallDir();
         _installDir = existing ?? DefaultInstallDir();
+        var exitCode = 0;
         try
         {
             await Task.Run(() =>
@@ -275,11 +281,12 @@ public partial class MainWindow : Window
                 EnsureWebView2Runtime();
                 Shell.CreateStartMenuShortcuts(_installDir, AppName);
                 RegisterUninstallEntry();
+                RemoveExtractedAppDir();
             });
             try { Process.Start(new ProcessStartInfo(Path.Combine(_installDir, "Talvera.exe")) { UseShellExecute = true }); } catch { }
         }
-        catch { }
-        System.Windows.Application.Current.Shutdown();
+        catch { exitCode = 1; }
+        System.Windows.Application.Current.Shutdown(exitCode);
     }
 
     /// <summary>Download Microsoft's Evergreen WebView2 bootstrapper and run it silently,
@@ -337,6 +344,18 @@ public partial class MainWindow : Window
                 try { File.Copy(exePath, dest, overwrite: true); } catch { }
             }
         }
+        // List what this install put here, so that uninstall removes only those files.
+        var log = Path.Combine(_installDir, "uninstall.log");
+        var installed = Directory.GetFiles(srcDir, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(srcDir, f));
+        File.WriteAllLines(log, (File.Exists(log) ? File.ReadAllLines(log) : []).Concat(installed)
+            .Append("Talvera Setup.exe").Append("uninstall.log").Distinct(StringComparer.OrdinalIgnoreCase));
+    }
+
+    /// <summary>Remove the temp folder that app.zip or the download was extracted to.</summary>
+    private static void RemoveExtractedAppDir()
+    {
+        if (_appDirCache != null && _appDirCache.StartsWith(Path.Combine(Path.GetTempPath(), "TalveraApp_")))
+            TryDeleteDirectory(_appDirCache);
     }
 
     private void RegisterUninstallEntry()
@@ -379,9 +398,9 @@ public partial class MainWindow : Window
                 Shell.RemoveShortcuts(AppName);
                 Shell.UnpinFromTaskbar(Path.Combine(_installDir, "Talvera.exe"));
 
-                // Remove the uninstall entry, then the install directory.
+                // Remove the uninstall entry, then the installed files.
                 RemoveUninstallEntry();
-                TryDeleteDirectory(_installDir);
+                RemoveInstalledFiles(_installDir);
 
                 if (deleteData)
                 {
@@ -409,6 +428,30 @@ public partial class MainWindow : Window
     {
         try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + AppName, throwOnMissingSubKey: false); }
         catch { }
+    }
+
+    /// <summary>Delete the files listed in uninstall.log and the folders left empty; other files stay.</summary>
+    private static void RemoveInstalledFiles(string dir)
+    {
+        if (!Directory.Exists(dir)) return;
+        var log = Path.Combine(dir, "uninstall.log");
+        var files = (File.Exists(log) ? File.ReadAllLines(log) : []).Select(f => Path.Combine(dir, f)).ToList();
+        // A running setup copy can't be deleted, but it can be moved out of the folder.
+        var self = Environment.ProcessPath ?? "";
+        if (files.Contains(self, StringComparer.OrdinalIgnoreCase))
+            File.Move(self, Path.Combine(Path.GetTempPath(), "TalveraUninstall_" + Guid.NewGuid().ToString("N") + ".exe"));
+        for (int i = 0; ; i++)
+        {
+            try
+            {
+                foreach (var f in files) if (File.Exists(f)) File.Delete(f);
+                foreach (var d in Directory.GetDirectories(dir, "*", SearchOption.AllDirectories).OrderByDescending(d => d.Length))
+                    if (!Directory.EnumerateFileSystemEntries(d).Any()) Directory.Delete(d);
+                if (Directory.Exists(dir) && !Directory.EnumerateFileSystemEntries(dir).Any()) Directory.Delete(dir);
+                return;
+            }
+            catch when (i < 5) { Thread.Sleep(500); }
+        }
     }
 
     private static void TryDeleteDirectory(string dir)

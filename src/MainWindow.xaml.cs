@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            ModeSubText.Text = "Version 1.0.0";
+            ModeSubText.Text = "Version " + Version;
         }
     }
 

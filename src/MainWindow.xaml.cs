@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -52,7 +51,7 @@ public partial class MainWindow : Window
                 if (File.Exists(exe))
                 {
                     var fv = FileVersionInfo.GetVersionInfo(exe).FileVersion;
-                    if (!string.IsNullOrWhiteSpace(fv)) return fv!;
+                    if (!string.IsNullOrWhiteSpace(fv)) return fv;
                 }
             }
         }

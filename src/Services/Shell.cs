@@ -72,7 +72,7 @@ public static class Shell
             var shellAppType = Type.GetTypeFromProgID("Shell.Application")!;
             dynamic shellApp = Activator.CreateInstance(shellAppType)!;
             dynamic folder = shellApp.Namespace(Path.GetDirectoryName(exePath)!);
-            dynamic item = folder.ParseName(Path.GetFileName(exePath)!);
+            dynamic item = folder.ParseName(Path.GetFileName(exePath));
             foreach (dynamic verb in item.Verbs())
             {
                 string? name = null;
@@ -103,7 +103,7 @@ public static class Shell
             var shellAppType = Type.GetTypeFromProgID("Shell.Application")!;
             dynamic shellApp = Activator.CreateInstance(shellAppType)!;
             dynamic folder = shellApp.Namespace(Path.GetDirectoryName(exePath)!);
-            dynamic item = folder.ParseName(Path.GetFileName(exePath)!);
+            dynamic item = folder.ParseName(Path.GetFileName(exePath));
             foreach (dynamic verb in item.Verbs())
             {
                 string? name = null;
